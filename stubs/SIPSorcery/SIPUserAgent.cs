@@ -1,0 +1,288 @@
+// Stand-in for the SIPSorcery library, which the package registry does not serve: one call at
+// a time, placed or taken, with every request sent through the outbound proxy; only what
+// WelleTro's SipService uses.
+using SIPSorcery.Media;
+
+namespace SIPSorcery.SIP.App;
+
+/// <summary>An incoming call, ringing until it is answered or rejected.</summary>
+public class SIPServerUserAgent
+{
+    readonly SIPTransport _transport;
+    readonly string _tag = CallProperties.CreateNewTag();
+
+    internal SIPServerUserAgent(SIPTransport transport, SIPRequest invite)
+    {
+        _transport = transport;
+        Invite = invite;
+    }
+
+    internal SIPRequest Invite { get; }
+
+    /// <summary>Answered, rejected or cancelled.</summary>
+    internal bool IsFinished { get; set; }
+
+    internal SIPDialogue Dialogue => new()
+    {
+        CallId = Invite.Header.CallId,
+        LocalURI = Invite.Header.To!.ToURI,
+        LocalTag = _tag,
+        RemoteURI = Invite.Header.From!.FromURI,
+        RemoteTag = Invite.Header.From.FromTag,
+        RemoteTarget = Invite.Header.Contact ?? Invite.Header.From.FromURI,
+    };
+
+    internal Task Respond(SIPResponseStatusCodesEnum status, string? reasonPhrase, string[]? customHeaders = null, string? sdp = null)
+    {
+        var response = SIPResponse.GetResponse(Invite, status, reasonPhrase);
+        response.Header.To!.ToTag = _tag;
+        response.Header.AddCustom(customHeaders);
+        if (sdp is not null)
+        {
+            response.Header.Contact = new SIPURI(null, "0.0.0.0:0", null, SIPSchemesEnum.sip, Invite.RemoteSIPEndPoint!.Protocol);
+            response.Header.ContentType = "application/sdp";
+            response.Body = sdp;
+        }
+        return _transport.SendResponseAsync(response);
+    }
+
+    public void Reject(SIPResponseStatusCodesEnum failureStatus, string? reasonPhrase, string[]? customHeaders)
+    {
+        IsFinished = true;
+        _ = Respond(failureStatus, reasonPhrase, customHeaders);
+    }
+}
+
+public class SIPUserAgent
+{
+    readonly SIPTransport _transport;
+    readonly SIPEndPoint _outboundProxy;
+    SIPDialogue? _dialogue;
+    VoIPMediaSession? _media;
+    SIPRequest? _calling;
+    SIPServerUserAgent? _ringing;
+
+    public SIPUserAgent(SIPTransport transport, SIPEndPoint outboundProxy, bool isTransportExclusive = false)
+    {
+        _transport = transport;
+        _outboundProxy = outboundProxy;
+        transport.SIPTransportRequestReceived += OnRequest;
+    }
+
+    /// <summary>An INVITE from outside a dialog.</summary>
+    public event Action<SIPUserAgent, SIPRequest>? OnIncomingCall;
+
+    /// <summary>The far end ended the call, or cancelled it while it rang.</summary>
+    public event Action<SIPDialogue>? OnCallHungup;
+
+    public bool IsCallActive => _dialogue is not null;
+
+    SIPURI Contact => new(null, "0.0.0.0:0", null, SIPSchemesEnum.sip, _outboundProxy.Protocol);
+
+    public async Task<bool> Call(string dst, string? username, string? password, VoIPMediaSession mediaSession)
+    {
+        var uri = SIPURI.ParseSIPURI(dst);
+        var invite = SIPRequest.GetRequest(SIPMethodsEnum.INVITE, uri, new SIPToHeader(null, uri, null),
+            new SIPFromHeader(null, new SIPURI(username, uri.Host, null), CallProperties.CreateNewTag()));
+        invite.Header.Contact = Contact;
+        invite.Header.ContentType = "application/sdp";
+        invite.Body = mediaSession.CreateDescription(_outboundProxy.Address);
+        _media = mediaSession;
+        _calling = invite;
+        var response = await RequestAsync(invite, username, password);
+        _calling = null;
+        if (response is not { StatusCode: >= 200 and < 300 })
+        {
+            if (response is not null) Acknowledge(invite, response);
+            mediaSession.Close();
+            return false;
+        }
+
+        _dialogue = new SIPDialogue
+        {
+            CallId = invite.Header.CallId,
+            LocalURI = invite.Header.From!.FromURI,
+            LocalTag = invite.Header.From.FromTag,
+            RemoteURI = uri,
+            RemoteTag = response.Header.To?.ToTag,
+            RemoteTarget = response.Header.Contact ?? uri,
+            CSeq = invite.Header.CSeq,
+        };
+        _ = _transport.SendRequestAsync(_outboundProxy, InDialog(SIPMethodsEnum.ACK, invite.Header.CSeq));
+        mediaSession.SetRemoteDescription(response.Body);
+        mediaSession.Start();
+        return true;
+    }
+
+    /// <summary>Cancels the call being placed while it still rings.</summary>
+    public void Cancel()
+    {
+        if (_calling is not { } invite) return;
+        var cancel = SIPRequest.GetRequest(SIPMethodsEnum.CANCEL, invite.URI, invite.Header.To!, invite.Header.From!);
+        cancel.Header.Vias[0] = invite.Header.Vias[0];
+        cancel.Header.CallId = invite.Header.CallId;
+        cancel.Header.CSeq = invite.Header.CSeq;
+        _ = _transport.RequestAsync(cancel, _outboundProxy);
+    }
+
+    /// <summary>Takes an incoming call: it rings at the far end until answered or rejected.</summary>
+    public SIPServerUserAgent AcceptCall(SIPRequest inviteRequest)
+    {
+        var call = new SIPServerUserAgent(_transport, inviteRequest);
+        _ringing = call;
+        _ = call.Respond(SIPResponseStatusCodesEnum.Ringing, null);
+        return call;
+    }
+
+    public async Task<bool> Answer(SIPServerUserAgent uas, VoIPMediaSession mediaSession)
+    {
+        if (uas.IsFinished) return false;
+        uas.IsFinished = true;
+        _media = mediaSession;
+        mediaSession.SetRemoteDescription(uas.Invite.Body);
+        await uas.Respond(SIPResponseStatusCodesEnum.Ok, null, null, mediaSession.CreateDescription(_outboundProxy.Address));
+        _dialogue = uas.Dialogue;
+        mediaSession.Start();
+        return true;
+    }
+
+    public void Hangup()
+    {
+        if (_dialogue is null) return;
+        _ = _transport.RequestAsync(InDialog(SIPMethodsEnum.BYE), _outboundProxy);
+        EndCall();
+    }
+
+    public void PutOnHold() => Reinvite(hold: true);
+
+    public void TakeOffHold() => Reinvite(hold: false);
+
+    /// <summary>Sends an RFC 4733 event code (0-9, 10 for *, 11 for #) as SIP INFO.</summary>
+    public async Task SendDtmf(byte key)
+    {
+        if (_dialogue is null) return;
+        var info = InDialog(SIPMethodsEnum.INFO);
+        info.Header.ContentType = "application/dtmf-relay";
+        info.Body = $"Signal={(key < 10 ? key.ToString() : key == 10 ? "*" : "#")}\r\nDuration=160\r\n";
+        await _transport.RequestAsync(info, _outboundProxy);
+    }
+
+    /// <summary>Asks the far end to call the destination instead (REFER); once it accepts,
+    /// this side leaves the call.</summary>
+    public async Task<bool> BlindTransfer(SIPURI destination, TimeSpan timeout, CancellationToken ct,
+        string[]? customHeaders, string? username, string? password)
+    {
+        if (_dialogue is null) return false;
+        var refer = InDialog(SIPMethodsEnum.REFER);
+        refer.Header.Other.Add(("Refer-To", $"<{destination}>"));
+        refer.Header.AddCustom(customHeaders);
+        var answer = RequestAsync(refer, username, password);
+        if (await Task.WhenAny(answer, Task.Delay(timeout, ct)) != answer
+            || await answer is not { StatusCode: >= 200 and < 300 }) return false;
+        Hangup();
+        return true;
+    }
+
+    /// <summary>Sends a request through the proxy, answering one 401/407 when there are credentials.</summary>
+    async Task<SIPResponse?> RequestAsync(SIPRequest request, string? username, string? password)
+    {
+        var response = await _transport.RequestAsync(request, _outboundProxy);
+        if (username is null
+            || response?.Status is not (SIPResponseStatusCodesEnum.Unauthorised or SIPResponseStatusCodesEnum.ProxyAuthenticationRequired)
+            || response.Header.AuthenticationHeaders.FirstOrDefault()?.SIPDigest is not { } digest) return response;
+
+        if (request.Method == SIPMethodsEnum.INVITE) Acknowledge(request, response);
+        request.Header.Vias[0] = SIPHeader.NewVia();
+        request.Header.CSeq = _dialogue?.CallId == request.Header.CallId ? ++_dialogue.CSeq : request.Header.CSeq + 1;
+        digest.SetCredentials(username, password ?? "", request.URI.ToString(), request.Method.ToString());
+        request.Header.AuthenticationHeaders.Add(new SIPAuthenticationHeader(digest));
+        return await _transport.RequestAsync(request, _outboundProxy);
+    }
+
+    /// <summary>The ACK for a final answer other than 2xx, sent hop by hop.</summary>
+    void Acknowledge(SIPRequest invite, SIPResponse response)
+    {
+        var ack = SIPRequest.GetRequest(SIPMethodsEnum.ACK, invite.URI, response.Header.To!, invite.Header.From!);
+        ack.Header.Vias[0] = invite.Header.Vias[0];
+        ack.Header.CallId = invite.Header.CallId;
+        ack.Header.CSeq = invite.Header.CSeq;
+        _ = _transport.SendRequestAsync(_outboundProxy, ack);
+    }
+
+    SIPRequest InDialog(SIPMethodsEnum method, int? cseq = null)
+    {
+        var dialogue = _dialogue!;
+        var request = SIPRequest.GetRequest(method, dialogue.RemoteTarget,
+            new SIPToHeader(null, dialogue.RemoteURI, dialogue.RemoteTag),
+            new SIPFromHeader(null, dialogue.LocalURI, dialogue.LocalTag));
+        request.Header.CallId = dialogue.CallId;
+        request.Header.CSeq = cseq ?? ++dialogue.CSeq;
+        request.Header.Contact = Contact;
+        return request;
+    }
+
+    void Reinvite(bool hold)
+    {
+        if (_dialogue is null || _media is null) return;
+        _media.OnHold = hold;
+        var invite = InDialog(SIPMethodsEnum.INVITE);
+        invite.Header.ContentType = "application/sdp";
+        invite.Body = _media.CreateDescription(_outboundProxy.Address);
+        _ = Task.Run(async () =>
+        {
+            if (await _transport.RequestAsync(invite, _outboundProxy) is not null && _dialogue is not null)
+                await _transport.SendRequestAsync(_outboundProxy, InDialog(SIPMethodsEnum.ACK, invite.Header.CSeq));
+        });
+    }
+
+    void EndCall()
+    {
+        _dialogue = null;
+        _media?.Close();
+        _media = null;
+    }
+
+    Task Respond(SIPRequest request, SIPResponseStatusCodesEnum status) =>
+        _transport.SendResponseAsync(SIPResponse.GetResponse(request, status, null));
+
+    async Task OnRequest(SIPEndPoint local, SIPEndPoint remote, SIPRequest request)
+    {
+        var dialogue = _dialogue;
+        bool inDialog = dialogue is not null && dialogue.CallId == request.Header.CallId;
+        switch (request.Method)
+        {
+            case SIPMethodsEnum.INVITE when request.Header.To?.ToTag is null:
+                OnIncomingCall?.Invoke(this, request);
+                break;
+            case SIPMethodsEnum.CANCEL when _ringing is { IsFinished: false } call && call.Invite.Header.CallId == request.Header.CallId:
+                call.IsFinished = true;
+                await Respond(request, SIPResponseStatusCodesEnum.Ok);
+                await call.Respond(SIPResponseStatusCodesEnum.RequestTerminated, null);
+                OnCallHungup?.Invoke(call.Dialogue);
+                break;
+            case SIPMethodsEnum.BYE when inDialog:
+                await Respond(request, SIPResponseStatusCodesEnum.Ok);
+                EndCall();
+                OnCallHungup?.Invoke(dialogue!);
+                break;
+            case SIPMethodsEnum.INVITE when inDialog && _media is { } media: // hold, resume
+                media.SetRemoteDescription(request.Body);
+                var ok = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
+                ok.Header.Contact = Contact;
+                ok.Header.ContentType = "application/sdp";
+                ok.Body = media.CreateDescription(_outboundProxy.Address);
+                await _transport.SendResponseAsync(ok);
+                break;
+            case SIPMethodsEnum.INFO or SIPMethodsEnum.NOTIFY when inDialog:
+                await Respond(request, SIPResponseStatusCodesEnum.Ok);
+                break;
+            case SIPMethodsEnum.REFER when inDialog:
+                await Respond(request, SIPResponseStatusCodesEnum.Accepted);
+                break;
+            case SIPMethodsEnum.INVITE or SIPMethodsEnum.BYE or SIPMethodsEnum.CANCEL or SIPMethodsEnum.INFO
+                or SIPMethodsEnum.NOTIFY or SIPMethodsEnum.REFER:
+                await Respond(request, SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist);
+                break;
+        }
+    }
+}
