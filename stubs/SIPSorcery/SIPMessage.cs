@@ -74,7 +74,7 @@ public class SIPURI
             ? Enum.Parse<SIPProtocolsEnum>(transport.Groups[1].Value.ToLowerInvariant())
             : SIPProtocolsEnum.udp;
         int at = address.IndexOf('@');
-        return new SIPURI(at < 0 ? null : address[..at], address[(at + 1)..], parameters.Replace(transport.Value, ""),
+        return new SIPURI(at < 0 ? null : address[..at], address[(at + 1)..], transport.Success ? parameters.Replace(transport.Value, "") : parameters,
             Enum.Parse<SIPSchemesEnum>(uri[..colon], ignoreCase: true), protocol);
     }
 

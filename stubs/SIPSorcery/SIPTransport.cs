@@ -147,7 +147,7 @@ public class SIPUDPChannel : SIPChannel
 
     public SIPUDPChannel(IPEndPoint endPoint, bool useDualMode = false)
     {
-        _socket = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { DualMode = useDualMode && endPoint.AddressFamily == AddressFamily.InterNetworkV6 };
+        _socket = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
         _socket.Bind(endPoint);
         SIPProtocol = SIPProtocolsEnum.udp;
         ListeningSIPEndPoint = new SIPEndPoint(SIPProtocol, endPoint.Address, ((IPEndPoint)_socket.LocalEndPoint!).Port);
