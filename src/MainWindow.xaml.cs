@@ -39,6 +39,7 @@ public partial class MainWindow : Window
         PasswordBox.Password = _settings.Password;
         CustomHostBox.Text = _settings.CustomHost;
         CustomPortBox.Text = _settings.CustomPort.ToString();
+        CustomTransportBox.Text = _settings.CustomTransport;
         CustomDomainBox.Text = _settings.CustomDomain;
         StartWithWindowsBox.IsChecked = _settings.StartWithWindows;
         DndButton.IsChecked = _settings.DoNotDisturb;

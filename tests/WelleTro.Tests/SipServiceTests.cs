@@ -37,19 +37,26 @@ public sealed class SipServiceTests : IDisposable
         return (phone, user);
     }
 
-    /// <summary>A calls B and B answers.</summary>
-    async Task<(SipService A, string AUser, SipService B, string BUser)> Connected()
+    /// <summary>A calls B, and B rings with A's number.</summary>
+    async Task<(SipService A, SipService B, string BUser, Task<bool> Dialing)> Ringing()
     {
         var (a, aUser) = await SignedIn();
         var (b, bUser) = await SignedIn();
         var ringing = Next<(string, string)>(h => b.IncomingCall += (number, name) => h((number, name)));
         var dialing = a.DialAsync(bUser);
         Assert.Equal(aUser, (await ringing).Item1);
+        return (a, b, bUser, dialing);
+    }
+
+    /// <summary>A calls B and B answers.</summary>
+    async Task<(SipService A, SipService B, string BUser)> Connected()
+    {
+        var (a, b, bUser, dialing) = await Ringing();
         Assert.True(await b.AnswerAsync());
         Assert.True(await dialing);
         Assert.Equal(PhoneState.InCall, a.State);
         Assert.Equal(PhoneState.InCall, b.State);
-        return (a, aUser, b, bUser);
+        return (a, b, bUser);
     }
 
     [Fact]
@@ -117,7 +124,7 @@ public sealed class SipServiceTests : IDisposable
     [Fact]
     public async Task Call_AnsweredThenHungUp_EndsCompletedOnBothSides()
     {
-        var (a, _, b, bUser) = await Connected();
+        var (a, b, bUser) = await Connected();
         var aEnded = Next<CallEvent>(h => a.CallEnded += h);
         var bEnded = Next<CallEvent>(h => b.CallEnded += h);
         a.Hangup();
@@ -129,12 +136,8 @@ public sealed class SipServiceTests : IDisposable
     [Fact]
     public async Task Call_Declined_FailsForCaller()
     {
-        var (a, _) = await SignedIn();
-        var (b, bUser) = await SignedIn();
-        var ringing = Next<(string, string)>(h => b.IncomingCall += (number, name) => h((number, name)));
+        var (_, b, _, dialing) = await Ringing();
         var ended = Next<CallEvent>(h => b.CallEnded += h);
-        var dialing = a.DialAsync(bUser);
-        await ringing;
         b.Reject();
         Assert.False(await dialing);
         Assert.Equal("Declined", (await ended).Outcome);
@@ -154,12 +157,8 @@ public sealed class SipServiceTests : IDisposable
     [Fact]
     public async Task Call_HungUpWhileRinging_IsCancelled()
     {
-        var (a, _) = await SignedIn();
-        var (b, bUser) = await SignedIn();
-        var ringing = Next<(string, string)>(h => b.IncomingCall += (number, name) => h((number, name)));
+        var (a, b, _, dialing) = await Ringing();
         var aEnded = Next<CallEvent>(h => a.CallEnded += h);
-        var dialing = a.DialAsync(bUser);
-        await ringing;
         var bStopped = Until(b, PhoneState.Registered);
         a.Hangup();
         Assert.Equal("Cancelled", (await aEnded).Outcome);
@@ -170,7 +169,7 @@ public sealed class SipServiceTests : IDisposable
     [Fact]
     public async Task HoldAndResume_SendReinvites()
     {
-        var (a, _, b, _) = await Connected();
+        var (a, b, _) = await Connected();
         var reinvites = 0;
         b.Diagnostics += line => { if (line.StartsWith("IN  INVITE")) Interlocked.Increment(ref reinvites); };
         a.Hold();
@@ -184,7 +183,7 @@ public sealed class SipServiceTests : IDisposable
     [Fact]
     public async Task Dtmf_DigitReachesFarEndAsInfo_InvalidSendsNothing()
     {
-        var (a, _, b, _) = await Connected();
+        var (a, b, _) = await Connected();
         var infos = 0;
         b.Diagnostics += line => { if (line.StartsWith("IN  INFO")) Interlocked.Increment(ref infos); };
         await a.SendDtmfAsync('x');
@@ -196,7 +195,7 @@ public sealed class SipServiceTests : IDisposable
     [Fact]
     public async Task Transfer_HandsTheCallerOn()
     {
-        var (a, _, b, _) = await Connected();
+        var (a, b, _) = await Connected();
         var (_, cUser) = await SignedIn();
         var refer = Next<string>(h => a.Diagnostics += line => { if (line.StartsWith("IN  REFER")) h(line); });
         var ended = Next<CallEvent>(h => b.CallEnded += h);
