@@ -11,11 +11,10 @@ public enum SIPProtocolsEnum { udp, tcp, tls }
 
 public enum SIPSchemesEnum { sip, sips }
 
-public enum SIPMethodsEnum { UNKNOWN, REGISTER, INVITE, ACK, BYE, CANCEL, MESSAGE, INFO, REFER, NOTIFY, OPTIONS }
+public enum SIPMethodsEnum { UNKNOWN, REGISTER, INVITE, ACK, BYE, CANCEL, MESSAGE, INFO, REFER, NOTIFY }
 
 public enum SIPResponseStatusCodesEnum
 {
-    Trying = 100,
     Ringing = 180,
     Ok = 200,
     Accepted = 202,
@@ -109,7 +108,6 @@ public class SIPHeader
     public string CallId { get; set; } = "";
     public int CSeq { get; set; }
     public SIPMethodsEnum CSeqMethod { get; set; }
-    public int MaxForwards { get; set; } = 70;
     public SIPURI? Contact { get; set; }
     public string? ContentType { get; set; }
 
@@ -160,7 +158,7 @@ public class SIPHeader
         Add("To", To);
         Add("Call-ID", CallId);
         Add("CSeq", $"{CSeq} {CSeqMethod}");
-        if (request) Add("Max-Forwards", MaxForwards);
+        if (request) Add("Max-Forwards", 70);
         if (Contact is not null) Add("Contact", $"<{Contact}>");
         foreach (var auth in AuthenticationHeaders)
             Add(auth.SIPDigest.IsProxy ? "Proxy-Authorization" : "Authorization", auth.SIPDigest);
@@ -240,8 +238,6 @@ public abstract class SIPMessage
         text.Append("\r\n").Replace("0.0.0.0:0", local.ToString());
         return [.. Encoding.UTF8.GetBytes(text.ToString()), .. body];
     }
-
-    public override string ToString() => FirstLine;
 
     internal static SIPMessage Parse(string text, SIPEndPoint remote)
     {

@@ -198,8 +198,9 @@ public class SIPTCPChannel : SIPChannel
         ListeningSIPEndPoint = new SIPEndPoint(protocol, endPoint.Address, ((IPEndPoint)_listener.LocalEndpoint).Port);
     }
 
-    /// <summary>The stream to talk over: the connection's own, or TLS over it.</summary>
-    protected virtual Task<Stream> WrapAsync(NetworkStream stream, IPEndPoint remote, bool outbound, CancellationToken cancel) =>
+    /// <summary>The stream to talk over: the connection's own, or TLS over it. The host is the
+    /// one the first message is for, that the far end's certificate is checked against.</summary>
+    protected virtual Task<Stream> WrapAsync(NetworkStream stream, string host, bool outbound, CancellationToken cancel) =>
         Task.FromResult<Stream>(stream);
 
     internal override void Start() => _ = Task.Run(async () =>
@@ -210,7 +211,7 @@ public class SIPTCPChannel : SIPChannel
             try { client = await _listener.AcceptTcpClientAsync(); }
             catch (Exception) { return; } // closed
             var remote = (IPEndPoint)client.Client.RemoteEndPoint!;
-            _connections[remote] = Open(client, remote, outbound: false);
+            _connections[remote] = Open(client, remote, "", outbound: false);
         }
     });
 
@@ -223,7 +224,8 @@ public class SIPTCPChannel : SIPChannel
 
     internal override async Task SendAsync(IPEndPoint destination, SIPMessage message)
     {
-        var opening = _connections.GetOrAdd(destination, d => Open(new TcpClient(d.AddressFamily), d, outbound: true));
+        string host = message is SIPRequest request ? request.URI.Host.Split(':')[0] : destination.Address.ToString();
+        var opening = _connections.GetOrAdd(destination, d => Open(new TcpClient(d.AddressFamily), d, host, outbound: true));
         Connection connection;
         try { connection = await opening; }
         catch (Exception)
@@ -235,13 +237,13 @@ public class SIPTCPChannel : SIPChannel
         lock (connection) connection.Stream.Write(bytes);
     }
 
-    async Task<Connection> Open(TcpClient client, IPEndPoint remote, bool outbound)
+    async Task<Connection> Open(TcpClient client, IPEndPoint remote, string host, bool outbound)
     {
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             if (outbound) await client.ConnectAsync(remote, timeout.Token);
-            var connection = new Connection(client, await WrapAsync(client.GetStream(), remote, outbound, timeout.Token));
+            var connection = new Connection(client, await WrapAsync(client.GetStream(), host, outbound, timeout.Token));
             _ = ReadAsync(connection, remote);
             return connection;
         }
@@ -297,13 +299,13 @@ public class SIPTLSChannel : SIPTCPChannel
         _validate = remoteCertificateValidationCallback;
     }
 
-    protected override async Task<Stream> WrapAsync(NetworkStream stream, IPEndPoint remote, bool outbound, CancellationToken cancel)
+    protected override async Task<Stream> WrapAsync(NetworkStream stream, string host, bool outbound, CancellationToken cancel)
     {
         var tls = new SslStream(stream, false, _validate);
         if (outbound)
             await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
             {
-                TargetHost = remote.Address.ToString(),
+                TargetHost = host,
                 ClientCertificates = [_certificate],
             }, cancel);
         else
