@@ -228,6 +228,16 @@ public abstract class SIPMessage
 
     internal abstract string FirstLine { get; }
 
+    /// <summary>This side's Contact, its address filled in as it is sent.</summary>
+    internal static SIPURI LocalContact(SIPProtocolsEnum protocol) => new(null, "0.0.0.0:0", null, SIPSchemesEnum.sip, protocol);
+
+    internal void SetSessionDescription(string sdp, SIPProtocolsEnum protocol)
+    {
+        Header.Contact = LocalContact(protocol);
+        Header.ContentType = "application/sdp";
+        Body = sdp;
+    }
+
     /// <summary>The message as sent, with 0.0.0.0:0 (in Via and Contact) made the address and
     /// port that the channel really uses.</summary>
     internal byte[] ToBytes(IPEndPoint local)

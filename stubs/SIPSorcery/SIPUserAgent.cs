@@ -37,12 +37,7 @@ public class SIPServerUserAgent
         var response = SIPResponse.GetResponse(Invite, status, reasonPhrase);
         response.Header.To!.ToTag = _tag;
         response.Header.AddCustom(customHeaders);
-        if (sdp is not null)
-        {
-            response.Header.Contact = new SIPURI(null, "0.0.0.0:0", null, SIPSchemesEnum.sip, Invite.RemoteSIPEndPoint!.Protocol);
-            response.Header.ContentType = "application/sdp";
-            response.Body = sdp;
-        }
+        if (sdp is not null) response.SetSessionDescription(sdp, Invite.RemoteSIPEndPoint!.Protocol);
         return _transport.SendResponseAsync(response);
     }
 
@@ -77,16 +72,12 @@ public class SIPUserAgent
 
     public bool IsCallActive => _dialogue is not null;
 
-    SIPURI Contact => new(null, "0.0.0.0:0", null, SIPSchemesEnum.sip, _outboundProxy.Protocol);
-
     public async Task<bool> Call(string dst, string? username, string? password, VoIPMediaSession mediaSession)
     {
         var uri = SIPURI.ParseSIPURI(dst);
         var invite = SIPRequest.GetRequest(SIPMethodsEnum.INVITE, uri, new SIPToHeader(null, uri, null),
             new SIPFromHeader(null, new SIPURI(username, uri.Host, null), CallProperties.CreateNewTag()));
-        invite.Header.Contact = Contact;
-        invite.Header.ContentType = "application/sdp";
-        invite.Body = mediaSession.CreateDescription(_outboundProxy.Address);
+        invite.SetSessionDescription(mediaSession.CreateDescription(_outboundProxy.Address), _outboundProxy.Protocol);
         _media = mediaSession;
         _calling = invite;
         var response = await RequestAsync(invite, username, password);
@@ -117,12 +108,8 @@ public class SIPUserAgent
     /// <summary>Cancels the call being placed while it still rings.</summary>
     public void Cancel()
     {
-        if (_calling is not { } invite) return;
-        var cancel = SIPRequest.GetRequest(SIPMethodsEnum.CANCEL, invite.URI, invite.Header.To!, invite.Header.From!);
-        cancel.Header.Vias[0] = invite.Header.Vias[0];
-        cancel.Header.CallId = invite.Header.CallId;
-        cancel.Header.CSeq = invite.Header.CSeq;
-        _ = _transport.RequestAsync(cancel, _outboundProxy);
+        if (_calling is { } invite)
+            _ = _transport.RequestAsync(SameTransaction(invite, SIPMethodsEnum.CANCEL, invite.Header.To!), _outboundProxy);
     }
 
     /// <summary>Takes an incoming call: it rings at the far end until answered or rejected.</summary>
@@ -200,13 +187,17 @@ public class SIPUserAgent
     }
 
     /// <summary>The ACK for a final answer other than 2xx, sent hop by hop.</summary>
-    void Acknowledge(SIPRequest invite, SIPResponse response)
+    void Acknowledge(SIPRequest invite, SIPResponse response) =>
+        _ = _transport.SendRequestAsync(_outboundProxy, SameTransaction(invite, SIPMethodsEnum.ACK, response.Header.To!));
+
+    /// <summary>A CANCEL or ACK of an INVITE: its branch, Call-ID and CSeq number.</summary>
+    static SIPRequest SameTransaction(SIPRequest invite, SIPMethodsEnum method, SIPToHeader to)
     {
-        var ack = SIPRequest.GetRequest(SIPMethodsEnum.ACK, invite.URI, response.Header.To!, invite.Header.From!);
-        ack.Header.Vias[0] = invite.Header.Vias[0];
-        ack.Header.CallId = invite.Header.CallId;
-        ack.Header.CSeq = invite.Header.CSeq;
-        _ = _transport.SendRequestAsync(_outboundProxy, ack);
+        var request = SIPRequest.GetRequest(method, invite.URI, to, invite.Header.From!);
+        request.Header.Vias[0] = invite.Header.Vias[0];
+        request.Header.CallId = invite.Header.CallId;
+        request.Header.CSeq = invite.Header.CSeq;
+        return request;
     }
 
     SIPRequest InDialog(SIPMethodsEnum method, int? cseq = null)
@@ -217,7 +208,7 @@ public class SIPUserAgent
             new SIPFromHeader(null, dialogue.LocalURI, dialogue.LocalTag));
         request.Header.CallId = dialogue.CallId;
         request.Header.CSeq = cseq ?? ++dialogue.CSeq;
-        request.Header.Contact = Contact;
+        request.Header.Contact = SIPMessage.LocalContact(_outboundProxy.Protocol);
         return request;
     }
 
@@ -226,8 +217,7 @@ public class SIPUserAgent
         if (_dialogue is null || _media is null) return;
         _media.OnHold = hold;
         var invite = InDialog(SIPMethodsEnum.INVITE);
-        invite.Header.ContentType = "application/sdp";
-        invite.Body = _media.CreateDescription(_outboundProxy.Address);
+        invite.SetSessionDescription(_media.CreateDescription(_outboundProxy.Address), _outboundProxy.Protocol);
         _ = Task.Run(async () =>
         {
             if (await _transport.RequestAsync(invite, _outboundProxy) is not null && _dialogue is not null)
@@ -268,9 +258,7 @@ public class SIPUserAgent
             case SIPMethodsEnum.INVITE when inDialog && _media is { } media: // hold, resume
                 media.SetRemoteDescription(request.Body);
                 var ok = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
-                ok.Header.Contact = Contact;
-                ok.Header.ContentType = "application/sdp";
-                ok.Body = media.CreateDescription(_outboundProxy.Address);
+                ok.SetSessionDescription(media.CreateDescription(_outboundProxy.Address), _outboundProxy.Protocol);
                 await _transport.SendResponseAsync(ok);
                 break;
             case SIPMethodsEnum.INFO or SIPMethodsEnum.NOTIFY when inDialog:
