@@ -288,6 +288,16 @@ public class SIPRequest : SIPMessage
         request.Header.CSeqMethod = method;
         return request;
     }
+
+    /// <summary>A CANCEL or ACK of this INVITE: its branch, Call-ID and CSeq number.</summary>
+    internal SIPRequest SameTransaction(SIPMethodsEnum method, SIPToHeader to)
+    {
+        var request = GetRequest(method, URI, to, Header.From!);
+        request.Header.Vias[0] = Header.Vias[0];
+        request.Header.CallId = Header.CallId;
+        request.Header.CSeq = Header.CSeq;
+        return request;
+    }
 }
 
 public class SIPResponse : SIPMessage

@@ -81,27 +81,13 @@ public class SIPRegistrationUserAgent(
     /// <summary>Sends REGISTER, answering one challenge with the credentials.</summary>
     async Task<SIPResponse?> RegisterAsync(int expires)
     {
-        var response = await sipTransport.RequestAsync(Build(expires, null), outboundProxy);
-        if (response?.Status is SIPResponseStatusCodesEnum.Unauthorised or SIPResponseStatusCodesEnum.ProxyAuthenticationRequired
-            && response.Header.AuthenticationHeaders.FirstOrDefault()?.SIPDigest is { } digest)
-            response = await sipTransport.RequestAsync(Build(expires, digest), outboundProxy);
-        return response;
-    }
-
-    SIPRequest Build(int expires, SIPAuthorisationDigest? digest)
-    {
         var registrar = new SIPURI(null, realm, null, sipAccountAOR.Scheme, sipAccountAOR.Protocol);
         var request = SIPRequest.GetRequest(SIPMethodsEnum.REGISTER, registrar,
             new SIPToHeader(null, sipAccountAOR, null), new SIPFromHeader(null, sipAccountAOR, _fromTag));
         request.Header.CallId = _callId;
-        request.Header.CSeq = Interlocked.Increment(ref _cseq);
+        request.Header.CSeq = ++_cseq;
         request.Header.Contact = contactURI;
         request.Header.Other.Add(("Expires", expires.ToString()));
-        if (digest is not null)
-        {
-            digest.SetCredentials(authUsername, password, registrar.ToString(), "REGISTER");
-            request.Header.AuthenticationHeaders.Add(new SIPAuthenticationHeader(digest));
-        }
-        return request;
+        return await sipTransport.RequestAsync(request, outboundProxy, authUsername, password, () => ++_cseq);
     }
 }

@@ -96,6 +96,25 @@ public class SIPTransport
         }
     }
 
+    /// <summary>As RequestAsync, answering one 401/407 when there are credentials: the request
+    /// goes again with a new branch, the next CSeq and the digest. A challenged INVITE is ACKed.</summary>
+    internal async Task<SIPResponse?> RequestAsync(SIPRequest request, SIPEndPoint destination,
+        string? username, string? password, Func<int>? nextCSeq = null)
+    {
+        var response = await RequestAsync(request, destination);
+        if (username is null
+            || response?.Status is not (SIPResponseStatusCodesEnum.Unauthorised or SIPResponseStatusCodesEnum.ProxyAuthenticationRequired)
+            || response.Header.AuthenticationHeaders.FirstOrDefault()?.SIPDigest is not { } digest) return response;
+
+        if (request.Method == SIPMethodsEnum.INVITE)
+            await SendRequestAsync(destination, request.SameTransaction(SIPMethodsEnum.ACK, response.Header.To!));
+        request.Header.Vias[0] = SIPHeader.NewVia();
+        request.Header.CSeq = nextCSeq?.Invoke() ?? request.Header.CSeq + 1;
+        digest.SetCredentials(username, password ?? "", request.URI.ToString(), request.Method.ToString());
+        request.Header.AuthenticationHeaders.Add(new SIPAuthenticationHeader(digest));
+        return await RequestAsync(request, destination);
+    }
+
     void OnReceived(SIPChannel channel, IPEndPoint from, string text)
     {
         var remote = new SIPEndPoint(channel.SIPProtocol, from.Address, from.Port);

@@ -80,11 +80,12 @@ public class SIPUserAgent
         invite.SetSessionDescription(mediaSession.CreateDescription(_outboundProxy.Address), _outboundProxy.Protocol);
         _media = mediaSession;
         _calling = invite;
-        var response = await RequestAsync(invite, username, password);
+        var response = await _transport.RequestAsync(invite, _outboundProxy, username, password);
         _calling = null;
         if (response is not { StatusCode: >= 200 and < 300 })
         {
-            if (response is not null) Acknowledge(invite, response);
+            if (response is not null)
+                _ = _transport.SendRequestAsync(_outboundProxy, invite.SameTransaction(SIPMethodsEnum.ACK, response.Header.To!));
             mediaSession.Close();
             return false;
         }
@@ -109,7 +110,7 @@ public class SIPUserAgent
     public void Cancel()
     {
         if (_calling is { } invite)
-            _ = _transport.RequestAsync(SameTransaction(invite, SIPMethodsEnum.CANCEL, invite.Header.To!), _outboundProxy);
+            _ = _transport.RequestAsync(invite.SameTransaction(SIPMethodsEnum.CANCEL, invite.Header.To!), _outboundProxy);
     }
 
     /// <summary>Takes an incoming call: it rings at the far end until answered or rejected.</summary>
@@ -159,45 +160,15 @@ public class SIPUserAgent
     public async Task<bool> BlindTransfer(SIPURI destination, TimeSpan timeout, CancellationToken ct,
         string[]? customHeaders, string? username, string? password)
     {
-        if (_dialogue is null) return false;
+        if (_dialogue is not { } dialogue) return false;
         var refer = InDialog(SIPMethodsEnum.REFER);
         refer.Header.Other.Add(("Refer-To", $"<{destination}>"));
         refer.Header.AddCustom(customHeaders);
-        var answer = RequestAsync(refer, username, password);
+        var answer = _transport.RequestAsync(refer, _outboundProxy, username, password, () => ++dialogue.CSeq);
         if (await Task.WhenAny(answer, Task.Delay(timeout, ct)) != answer
             || await answer is not { StatusCode: >= 200 and < 300 }) return false;
         Hangup();
         return true;
-    }
-
-    /// <summary>Sends a request through the proxy, answering one 401/407 when there are credentials.</summary>
-    async Task<SIPResponse?> RequestAsync(SIPRequest request, string? username, string? password)
-    {
-        var response = await _transport.RequestAsync(request, _outboundProxy);
-        if (username is null
-            || response?.Status is not (SIPResponseStatusCodesEnum.Unauthorised or SIPResponseStatusCodesEnum.ProxyAuthenticationRequired)
-            || response.Header.AuthenticationHeaders.FirstOrDefault()?.SIPDigest is not { } digest) return response;
-
-        if (request.Method == SIPMethodsEnum.INVITE) Acknowledge(request, response);
-        request.Header.Vias[0] = SIPHeader.NewVia();
-        request.Header.CSeq = _dialogue?.CallId == request.Header.CallId ? ++_dialogue.CSeq : request.Header.CSeq + 1;
-        digest.SetCredentials(username, password ?? "", request.URI.ToString(), request.Method.ToString());
-        request.Header.AuthenticationHeaders.Add(new SIPAuthenticationHeader(digest));
-        return await _transport.RequestAsync(request, _outboundProxy);
-    }
-
-    /// <summary>The ACK for a final answer other than 2xx, sent hop by hop.</summary>
-    void Acknowledge(SIPRequest invite, SIPResponse response) =>
-        _ = _transport.SendRequestAsync(_outboundProxy, SameTransaction(invite, SIPMethodsEnum.ACK, response.Header.To!));
-
-    /// <summary>A CANCEL or ACK of an INVITE: its branch, Call-ID and CSeq number.</summary>
-    static SIPRequest SameTransaction(SIPRequest invite, SIPMethodsEnum method, SIPToHeader to)
-    {
-        var request = SIPRequest.GetRequest(method, invite.URI, to, invite.Header.From!);
-        request.Header.Vias[0] = invite.Header.Vias[0];
-        request.Header.CallId = invite.Header.CallId;
-        request.Header.CSeq = invite.Header.CSeq;
-        return request;
     }
 
     SIPRequest InDialog(SIPMethodsEnum method, int? cseq = null)
