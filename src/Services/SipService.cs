@@ -241,6 +241,12 @@ public sealed class SipService : IDisposable
         }
 
         _pendingCall = ua.AcceptCall(request);
+        _pendingCall.CallCancelled += (_, _) =>
+        {
+            _pendingCall = null;
+            CallEnded?.Invoke(new CallEvent { Number = number, DisplayName = name, Inbound = true, Outcome = "Missed" });
+            Set(PhoneState.Registered, "");
+        };
         _remoteParty = number;
         _inboundCall = true;
         Set(PhoneState.Ringing, number);

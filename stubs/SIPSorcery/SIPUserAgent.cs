@@ -19,6 +19,11 @@ public class SIPServerUserAgent
 
     internal SIPRequest Invite { get; }
 
+    /// <summary>The caller gave up (CANCEL) before the call was answered or rejected.</summary>
+    public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled;
+
+    internal void OnCancelled(SIPRequest cancel) => CallCancelled?.Invoke(this, cancel);
+
     /// <summary>Answered, rejected or cancelled.</summary>
     internal bool IsFinished { get; set; }
 
@@ -67,7 +72,7 @@ public class SIPUserAgent
     /// <summary>An INVITE from outside a dialog.</summary>
     public event Action<SIPUserAgent, SIPRequest>? OnIncomingCall;
 
-    /// <summary>The far end ended the call, or cancelled it while it rang.</summary>
+    /// <summary>The far end ended the call.</summary>
     public event Action<SIPDialogue>? OnCallHungup;
 
     public bool IsCallActive => _dialogue is not null;
@@ -219,7 +224,7 @@ public class SIPUserAgent
                 call.IsFinished = true;
                 await Respond(request, SIPResponseStatusCodesEnum.Ok);
                 await call.Respond(SIPResponseStatusCodesEnum.RequestTerminated, null);
-                OnCallHungup?.Invoke(call.Dialogue);
+                call.OnCancelled(request);
                 break;
             case SIPMethodsEnum.BYE when inDialog:
                 await Respond(request, SIPResponseStatusCodesEnum.Ok);

@@ -155,14 +155,16 @@ public sealed class SipServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Call_HungUpWhileRinging_IsCancelled()
+    public async Task Call_HungUpWhileRinging_IsCancelledAndMissed()
     {
         var (a, b, _, dialing) = await Ringing();
         var aEnded = Next<CallEvent>(h => a.CallEnded += h);
+        var bEnded = Next<CallEvent>(h => b.CallEnded += h);
         var bStopped = Until(b, PhoneState.Registered);
         a.Hangup();
         Assert.Equal("Cancelled", (await aEnded).Outcome);
         Assert.False(await dialing);
+        Assert.Equal("Missed", (await bEnded).Outcome);
         await bStopped;
     }
 
