@@ -53,11 +53,12 @@ public sealed class SipService : IDisposable
         StateChanged?.Invoke(state, detail);
     }
 
-    public async Task StartAsync(AppSettings settings)
+    public async Task StartAsync(AppSettings settings, bool fallback = false)
     {
         Stop();
         _settings = settings;
         _platform = VoicePlatform.ByKey(settings.PlatformKey);
+        if (!fallback) _transportOverride = null;
         if (_transportOverride is null) _triedFallback = false;
         DoNotDisturb = settings.DoNotDisturb;
         _audio.InputDeviceIndex = settings.InputDeviceIndex;
@@ -204,7 +205,7 @@ public sealed class SipService : IDisposable
                 _transportOverride = fallback;
                 Diagnostics?.Invoke("registration failed over " + transport.ToUpperInvariant() + ": " + msg);
                 Diagnostics?.Invoke("retrying over " + fallback.ToUpperInvariant());
-                _ = StartAsync(settings);
+                _ = StartAsync(settings, fallback: true);
                 return;
             }
             Set(PhoneState.RegistrationFailed, msg);

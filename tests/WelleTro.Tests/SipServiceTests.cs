@@ -94,6 +94,10 @@ public sealed class SipServiceTests : IDisposable
         await phone.StartAsync(new AppSettings { PlatformKey = "local-tls", Username = NewUser(), Password = "secret" });
         await registered;
         lock (diagnostics) Assert.Contains("retrying over UDP", diagnostics);
+
+        var again = Until(phone, PhoneState.Registering);
+        await phone.StartAsync(Custom(NewUser(), "tcp"));
+        Assert.EndsWith("(TCP)", await again);
     }
 
     [Fact]
