@@ -23,17 +23,22 @@ public sealed class UpdateService
     /// <summary>The feed: {"version": "1.1.0", "url": "..."}, url absolute or relative to the feed.</summary>
     sealed record Feed(string Version, string Url);
 
+    /// <summary>An installer is run later, so the feed and the installer come over HTTPS, or from this machine.</summary>
+    static bool Trusted(Uri uri) => uri.Scheme == Uri.UriSchemeHttps || uri.IsLoopback;
+
     public async Task CheckAsync()
     {
         string feedUrl = AppSettings.Load().UpdateUrl;
         if (string.IsNullOrWhiteSpace(feedUrl)) return;
         try
         {
+            if (!Trusted(new Uri(feedUrl))) return;
             var feed = JsonSerializer.Deserialize<Feed>(await Http.GetStringAsync(feedUrl), AppSettings.Json);
             if (feed is null || feed.Version == PendingVersion
                 || Version.Parse(feed.Version) <= Version.Parse(CurrentVersion)) return;
 
             var source = new Uri(new Uri(feedUrl), feed.Url);
+            if (!Trusted(source)) return;
             string folder = Path.Combine(Path.GetTempPath(), "WelleTro-update");
             Directory.CreateDirectory(folder);
             string installer = Path.Combine(folder, Path.GetFileName(source.LocalPath));

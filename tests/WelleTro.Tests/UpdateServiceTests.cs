@@ -70,6 +70,15 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
+    public void PlainHttpFeedFromAnotherMachine_IsNotTrusted()
+    {
+        string feed = new UriBuilder(_feed) { Host = Dns.GetHostName() }.ToString();
+        _server.Prefixes.Add(feed);
+        _ = Serve("1.1.0", 2);
+        Assert.Equal(0, Check(new UpdateService(), feed + "feed.json"));
+    }
+
+    [Fact]
     public void UnreachableFeed_AnnouncesNothing()
     {
         _server.Stop();
