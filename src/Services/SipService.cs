@@ -213,7 +213,6 @@ public sealed class SipService : IDisposable
 
         Set(PhoneState.Registering, $"{host} [{ip}]:{port} ({transport.ToUpperInvariant()})");
         _registrar.Start();
-        await Task.CompletedTask;
     }
 
     public void Stop()
@@ -281,11 +280,9 @@ public sealed class SipService : IDisposable
         if (_ua is null || _transport is null) return false;
 
         string host = _platform.IsCustom ? _settings.CustomHost : _platform.ProxyHost;
-        int port = _platform.IsCustom ? _settings.CustomPort : _platform.ProxyPort;
         string domain = _platform.IsCustom
             ? (string.IsNullOrWhiteSpace(_settings.CustomDomain) ? host : _settings.CustomDomain)
             : _platform.ResolveDomain(_settings.Username);
-        _ = port;
 
         _media = new VoIPMediaSession(new MediaEndPoints { AudioSource = _audio, AudioSink = _audio });
         _remoteParty = destination;
