@@ -355,7 +355,7 @@ public sealed class SipService : IDisposable
                 var challenge = response.Header.AuthenticationHeaders.FirstOrDefault()?.SIPDigest;
                 if (challenge is null) return false;
                 challenge.SetCredentials(authUser, _settings.Password,
-                    response.Header.CSeqMethod == SIPMethodsEnum.MESSAGE ? Build(null).URI.ToString() : Build(null).URI.ToString(),
+                    Build(null).URI.ToString(),
                     SIPMethodsEnum.MESSAGE.ToString());
                 var retry = await SendNonInviteAsync(Build(challenge));
                 return retry is not null && retry.StatusCode >= 200 && retry.StatusCode < 300;
@@ -373,7 +373,7 @@ public sealed class SipService : IDisposable
     {
         var done = new TaskCompletionSource<SIPResponse?>();
         var tran = new SIPNonInviteTransaction(_transport!, request, _proxyEndPoint!);
-        tran.NonInviteTransactionFinalResponseReceived += (_, _, _, resp) => { done.TrySetResult(resp); return Task.FromResult(System.Net.Sockets.SocketError.Success); };
+        tran.NonInviteTransactionFinalResponseReceived += (_, _, _, resp) => { done.TrySetResult(resp); return Task.FromResult(SocketError.Success); };
         tran.NonInviteTransactionFailed += (_, _) => { done.TrySetResult(null); };
         tran.SendRequest();
         _ = Task.Delay(TimeSpan.FromSeconds(10)).ContinueWith(_ => done.TrySetResult(null));
