@@ -251,7 +251,7 @@ public partial class MainWindow : Window
                 : string.IsNullOrWhiteSpace(_settings.Username)
                     ? ""
                     : platform.IsCustom
-                        ? (string.IsNullOrWhiteSpace(_settings.CustomDomain) ? _settings.CustomHost : _settings.CustomDomain)!
+                        ? (string.IsNullOrWhiteSpace(_settings.CustomDomain) ? _settings.CustomHost : _settings.CustomDomain)
                         : platform.ResolveDomain(_settings.Username);
             StatusDetail.Text = line;
 
@@ -630,7 +630,7 @@ public partial class MainWindow : Window
         RefreshHistory();
     }
 
-    private void History_DoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void History_DoubleClick(object sender, MouseButtonEventArgs e)
     {
         // Double-click a row to put that number back in the dialer.
         if (HistoryList.SelectedItem is not HistoryEntry entry) return;

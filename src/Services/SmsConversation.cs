@@ -1,4 +1,3 @@
-using System.Text.Json;
 using WelleTro.Models;
 
 namespace WelleTro.Services;
