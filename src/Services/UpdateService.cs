@@ -32,12 +32,13 @@ public sealed class UpdateService
         if (string.IsNullOrWhiteSpace(feedUrl)) return;
         try
         {
-            if (!Trusted(new Uri(feedUrl))) return;
-            var feed = JsonSerializer.Deserialize<Feed>(await Http.GetStringAsync(feedUrl), AppSettings.Json);
+            var feedUri = new Uri(feedUrl);
+            if (!Trusted(feedUri)) return;
+            var feed = JsonSerializer.Deserialize<Feed>(await Http.GetStringAsync(feedUri), AppSettings.Json);
             if (feed is null || feed.Version == PendingVersion
                 || Version.Parse(feed.Version) <= Version.Parse(CurrentVersion)) return;
 
-            var source = new Uri(new Uri(feedUrl), feed.Url);
+            var source = new Uri(feedUri, feed.Url);
             if (!Trusted(source)) return;
             string folder = Path.Combine(Path.GetTempPath(), "WelleTro-update");
             Directory.CreateDirectory(folder);
